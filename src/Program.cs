@@ -57,12 +57,12 @@ class Program
             Console.Write("File or directory path: ");
             if (args.Length > 1)
             {
-                FileOrDirectory = args[1].Trim().ToLower();
+                FileOrDirectory = args[1].Trim();
                 Console.WriteLine(FileOrDirectory);
             }
             else
             {
-                FileOrDirectory = Console.ReadLine().Trim().ToLower();
+                FileOrDirectory = Console.ReadLine().Trim();
             }
             
         } while ((!File.Exists(FileOrDirectory)) && (!Directory.Exists(FileOrDirectory)));
@@ -286,12 +286,12 @@ class Program
 
     static string ReadFileName(NetworkStream stream)
     {
-        StringBuilder sb = new StringBuilder();
+        MemoryStream nameBytes = new MemoryStream();
         byte[] buffer = new byte[1];
         while (true)
         {
             // Read one byte at a time so no file bytes after the '#' are pulled out of the stream.
-            // Each byte becomes one char, so a multi-byte UTF-8 name arrives as separate chars.
+            // The bytes are decoded as UTF-8 once the whole name is in, as the sender encodes it.
             int read = stream.Read(buffer, 0, 1);
             
             // A '#' ends the name. A closed connection also ends it, which yields an empty name
@@ -299,8 +299,8 @@ class Program
             if (read == 0 || buffer[0] == '#')
                 break;
                 
-            sb.Append((char)buffer[0]);
+            nameBytes.WriteByte(buffer[0]);
         }
-        return sb.ToString();
+        return Encoding.UTF8.GetString(nameBytes.ToArray());
     }
 }

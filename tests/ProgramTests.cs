@@ -61,7 +61,12 @@ public class ProgramTests : IDisposable
             p.StandardInput.Write(input);
             p.StandardInput.Close();
             var output = p.StandardOutput.ReadToEndAsync();
-            Assert.True(p.WaitForExit(30000), "the program did not end");
+            bool ended = p.WaitForExit(30000);
+            if (!ended)
+            {
+                p.Kill(true);
+            }
+            Assert.True(ended, "the program did not end");
             return output.Result;
         }
     }
@@ -114,6 +119,19 @@ public class ProgramTests : IDisposable
         output = Run("", "send", file, Server, "-");
         Assert.Contains("Skipping: " + file + " (file already exists)", output);
         Assert.Equal(data, File.ReadAllBytes(Path.Combine(rx, "a.bin")));
+    }
+
+    [Fact]
+    public void NameWithCapitalsAndNonAsciiArrivesUnchanged()
+    {
+        StartReceiver();
+        string file = Path.Combine(tx, "Café Report.TXT");
+        File.WriteAllText(file, "report");
+
+        Run("", "send", file, Server, "-");
+        Eventually(() => Directory.GetFiles(rx).Length == 1 && !Directory.GetFiles(rx)[0].EndsWith(".bfr_temp"));
+        Assert.Equal(Path.Combine(rx, "Café Report.TXT"), Directory.GetFiles(rx)[0]);
+        Assert.Equal("report", File.ReadAllText(Path.Combine(rx, "Café Report.TXT")));
     }
 
     [Fact]
