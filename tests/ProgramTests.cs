@@ -149,6 +149,13 @@ public class ProgramTests : IDisposable
         Assert.False(File.Exists(Path.Combine(rx, "three.txt")));
     }
 
+    Socket Connect()
+    {
+        var client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        client.Connect(IPAddress.Loopback, port);
+        return client;
+    }
+
     static string Ask(Socket client, string name)
     {
         client.Send(Encoding.UTF8.GetBytes(name + "#"));
@@ -161,19 +168,16 @@ public class ProgramTests : IDisposable
     {
         StartReceiver();
         File.WriteAllText(Path.Combine(rx, "busy.txt.bfr_temp"), "");
-        using (var client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+        using (Socket client = Connect())
         {
-            client.Connect(IPAddress.Loopback, port);
             Assert.Equal("bad file name", Ask(client, ".."));
         }
-        using (var client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+        using (Socket client = Connect())
         {
-            client.Connect(IPAddress.Loopback, port);
             Assert.Equal("file already exists", Ask(client, "busy.txt"));
         }
-        using (var client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+        using (Socket client = Connect())
         {
-            client.Connect(IPAddress.Loopback, port);
             Assert.Equal("send", Ask(client, "slow.txt"));
             client.Send(Encoding.UTF8.GetBytes("part"));
             Eventually(() => Log().Contains("Timeout or read error: "));
