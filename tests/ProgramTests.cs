@@ -129,8 +129,8 @@ public class ProgramTests : IDisposable
         File.WriteAllText(file, "report");
 
         Run("", "send", file, Server, "-");
-        Eventually(() => Directory.GetFiles(rx).Length == 1 && !Directory.GetFiles(rx)[0].EndsWith(".bfr_temp"));
-        Assert.Equal(Path.Combine(rx, "Café Report.TXT"), Directory.GetFiles(rx)[0]);
+        Eventually(() => File.Exists(Path.Combine(rx, "Café Report.TXT")));
+        Assert.Equal(new[] { Path.Combine(rx, "Café Report.TXT") }, Directory.GetFiles(rx));
         Assert.Equal("report", File.ReadAllText(Path.Combine(rx, "Café Report.TXT")));
     }
 
