@@ -9,13 +9,13 @@ class Program
 {
     static void Main(string[] args)
     {
-        string transferMode = "";
-        // An unrecognised mode prompts again. An exception from either side ends the program after
-        // one pause.
+        string transferMode = null;
+        // An unrecognised mode prompts again; an argument is only read on the first pass, after
+        // that the mode is typed. An exception from either side ends the program after one pause.
         while (true)
         {
             Console.Write("Transfer mode (Send / Recieve): ");
-            if (args.Length > 0)
+            if (args.Length > 0 && transferMode == null)
             {
                 transferMode = args[0].Trim().ToLower();
                 Console.WriteLine(transferMode);
@@ -50,12 +50,12 @@ class Program
 
     static void Main_Sender(string[] args)
     {
-        string FileOrDirectory = "";
+        string FileOrDirectory = null;
         do
         {
             
             Console.Write("File or directory path: ");
-            if (args.Length > 1)
+            if (args.Length > 1 && FileOrDirectory == null)
             {
                 FileOrDirectory = args[1].Trim();
                 Console.WriteLine(FileOrDirectory);
@@ -66,11 +66,11 @@ class Program
             }
             
         } while ((!File.Exists(FileOrDirectory)) && (!Directory.Exists(FileOrDirectory)));
-        string upload_server = "";
+        string upload_server = null;
         do
         {
             Console.Write("Upload server (ip:port) MUST BE RUNNING: ");
-            if (args.Length > 2)
+            if (args.Length > 2 && upload_server == null)
             {
                 upload_server = args[2].Trim().ToLower();
                 Console.WriteLine(upload_server);
@@ -192,8 +192,8 @@ class Program
         try
         {
             stream = client.GetStream();
-            // Any gap over one second between reads throws an IOException. That leaves the temp
-            // file behind, and the existing-file check then refuses the same name later.
+            // Any gap over one second between reads throws an IOException. The partial temp file is
+            // then deleted in finally, so the same name can be sent again.
             stream.ReadTimeout = 1000;
 
             string filename = ReadFileName(stream);
@@ -234,7 +234,7 @@ class Program
             // has been received.
             tempFileName = filename + ".bfr_temp";
             
-            // Checking the temp name too refuses a name whose transfer is running or was cut off.
+            // Checking the temp name too refuses a name whose transfer is running.
             if (File.Exists(filename) || File.Exists(tempFileName))
             {
                 Console.WriteLine("Denied, file already exists.");
@@ -260,8 +260,9 @@ class Program
             }
             
             // The stream must be closed before File.Move, because the open write handle would
-            // block the rename.
+            // block the rename. Clearing fs keeps the whole file if the rename fails.
             fs.Close();
+            fs = null;
             File.Move(tempFileName, filename);
         }
         catch (IOException ex)
@@ -275,7 +276,10 @@ class Program
         finally
         {
             if (fs != null)
+            {
                 fs.Dispose();
+                File.Delete(tempFileName);
+            }
             
             if (stream != null)
                 stream.Close();

@@ -164,7 +164,7 @@ public class ProgramTests : IDisposable
     }
 
     [Fact]
-    public void ReceiverRefusesBadAndTakenNamesAndKeepsTempFileOnTimeout()
+    public void ReceiverRefusesBadAndTakenNamesAndDropsTempFileOnTimeout()
     {
         StartReceiver();
         File.WriteAllText(Path.Combine(rx, "busy.txt.bfr_temp"), "");
@@ -183,8 +183,12 @@ public class ProgramTests : IDisposable
             Eventually(() => Log().Contains("Timeout or read error: "));
         }
         Assert.Contains("Denied, bad file name.", Log());
-        Assert.True(File.Exists(Path.Combine(rx, "slow.txt.bfr_temp")));
+        Eventually(() => !File.Exists(Path.Combine(rx, "slow.txt.bfr_temp")));
         Assert.False(File.Exists(Path.Combine(rx, "slow.txt")));
+        using (Socket client = Connect())
+        {
+            Assert.Equal("send", Ask(client, "slow.txt"));
+        }
     }
 
     [Fact]
@@ -200,6 +204,10 @@ public class ProgramTests : IDisposable
         Assert.Equal(2, output.Split("Upload server (ip:port) MUST BE RUNNING: ").Length - 1);
         Assert.Contains("Done. Press any key to exit...", output);
         Eventually(() => File.Exists(Path.Combine(rx, "typed.txt")));
+
+        // Arguments that don't fit are asked for again at the prompts.
+        output = Run("s\n" + file + "\n" + Server + "\n\n", "x", Path.Combine(tx, "none"), "noport");
+        Assert.Contains("Skipping: " + file + " (file already exists)", output);
 
         Assert.Contains("An error occurred: ", Run("", "receive", "notaport"));
     }
