@@ -201,13 +201,12 @@ class Program
 
             char[] invalidFileNameChars = Path.GetInvalidFileNameChars();
 
-            bool illegalChars = true;
+            bool validName = true;
             // Accept only names that are not empty or made up only of dots, and that contain no
-            // character invalid in a file name. Here illegalChars being true means the name is
-            // acceptable.
+            // character invalid in a file name.
             if (filename.Trim(new char[] { '.' }) == string.Empty)
             {
-                illegalChars = false;
+                validName = false;
             }
             else
             {
@@ -215,13 +214,13 @@ class Program
                 {
                     if (Array.IndexOf(invalidFileNameChars, c) >= 0)
                     {
-                        illegalChars = false;
+                        validName = false;
                         break;
                     }
                 }
             }
 
-            if (!illegalChars)
+            if (!validName)
             {
                 Console.WriteLine("Denied, bad file name.");
                 byte[] denyMessage = Encoding.ASCII.GetBytes("bad file name");
