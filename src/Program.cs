@@ -249,13 +249,13 @@ class Program
 
             fs = new FileStream(tempFileName, FileMode.Create, FileAccess.Write);
             
-            byte[] buffer1 = new byte[1024];
+            byte[] buffer = new byte[1024];
             int numBytesRead;
             // There is no length header, so the file ends when the sender closes the connection
             // and Read returns 0.
-            while ((numBytesRead = stream.Read(buffer1, 0, buffer1.Length)) > 0)
+            while ((numBytesRead = stream.Read(buffer, 0, buffer.Length)) > 0)
             {
-                fs.Write(buffer1, 0, numBytesRead);
+                fs.Write(buffer, 0, numBytesRead);
             }
             
             // The stream must be closed before File.Move, because the open write handle would
